@@ -44,9 +44,9 @@ namespace DrunLauncher {
             // lines without a colon are ignored.
             while((line=ReadLine(input)).Length>0){headerBytes+=line.Length;if(headerBytes>65536)throw new IOException("HTTP headers too large");int separator=line.IndexOf(':');if(separator>0)headers[line.Substring(0,separator)]=line.Substring(separator+1).Trim();}
             long length=-1;string value;long completed=0;
-            // A Content-Length that does not parse leaves length at 0 after TryParse fails, so no
-            // body is read unless the response is chunked.
-            if(headers.TryGetValue("Content-Length",out value))long.TryParse(value,out length);
+            // A Content-Length that does not parse leaves length at -1, so the body runs until the
+            // connection closes, as when no length is given.
+            if(headers.TryGetValue("Content-Length",out value)&&!long.TryParse(value,out length))length=-1;
             Action<long> update=delegate(long n){if(progress!=null)progress(n,length);};
             // Chunked encoding takes precedence over Content-Length. The progress total stays at
             // the Content-Length value, or -1.

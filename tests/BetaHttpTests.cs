@@ -12,6 +12,7 @@ namespace DrunLauncher.Tests {
         [InlineData("HTTP/1.1 200 OK\r\nContent-Length: 5\r\n\r\nhelloEXTRA", 5L)]
         [InlineData("HTTP/1.1 200 OK\r\nTransfer-Encoding: chunked\r\n\r\n3;name=x\r\nhel\r\n2\r\nlo\r\n0\r\nX-Trailer: 1\r\n\r\n", -1L)]
         [InlineData("HTTP/1.1 200 OK\r\nConnection: close\r\n\r\nhello", -1L)]
+        [InlineData("HTTP/1.1 200 OK\r\nContent-Length: 12abc\r\n\r\nhello", -1L)]
         public void BodyArrivesWholeWithItsProgressTotal(string response,long total){
             var output=new MemoryStream();long lastDone=0,lastTotal=0;
             Assert.Equal(200,Read(response,output,(done,all)=>{lastDone=done;lastTotal=all;}));
