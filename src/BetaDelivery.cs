@@ -97,7 +97,7 @@ namespace DrunLauncher {
             try{using(Aes aes=Aes.Create()){aes.Key=key;aes.GenerateIV();using(FileStream output=new FileStream(temporary,FileMode.Create,FileAccess.Write,FileShare.None)){output.Write(Magic,0,Magic.Length);output.Write(aes.IV,0,16);using(CryptoStream crypto=new CryptoStream(output,aes.CreateEncryptor(),CryptoStreamMode.Write,true))using(FileStream input=File.OpenRead(source))input.CopyTo(crypto);} }
             // The tag is computed over the finished temporary file and appended to it. Only then
             // does the file replace the vault, so a half-written vault never takes the real name.
-            byte[] mac;using(FileStream contract=File.OpenRead(temporary))mac=HashPrefix(contract,contract.Length,key);using(FileStream output=new FileStream(temporary,FileMode.Append,FileAccess.Write))output.Write(mac,0,mac.Length);Replace(temporary,destination);}
+            byte[] mac;using(FileStream input=File.OpenRead(temporary))mac=HashPrefix(input,input.Length,key);using(FileStream output=new FileStream(temporary,FileMode.Append,FileAccess.Write))output.Write(mac,0,mac.Length);Replace(temporary,destination);}
             finally{if(File.Exists(temporary))File.Delete(temporary);}
         }
         sealed class BoundedStream:Stream{
