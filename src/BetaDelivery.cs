@@ -132,14 +132,14 @@ namespace DrunLauncher {
         }
         public static BetaBuild EnsureClient(string gameDirectory,Func<bool> cancelled,Action<long,long> progress){
             var build=FetchBuild();string clients=Path.Combine(gameDirectory,"clients"),mods=Path.Combine(gameDirectory,"mods");Directory.CreateDirectory(clients);Directory.CreateDirectory(mods);
-            string vault=Path.Combine(clients,"drundlc_beta.dat"),jar=Path.Combine(mods,"drundlc.jar"),clientTemporary=jar+".beta.tmp",resume=Path.Combine(clients,"beta.downloading");
+            string vault=Path.Combine(clients,"drundlc_beta.dat"),jar=Path.Combine(mods,"drundlc.jar"),clientTemporary=jar+".beta.tmp",partial=Path.Combine(clients,"beta.downloading");
             byte[] key=VaultKey(clients);
             // The finally below removes the partial download and the temporary jar and zeroes the
             // key, whatever the outcome.
             try{
                 // If the existing vault decrypts to the expected hash, nothing is downloaded.
                 if(!Decrypt(vault,clientTemporary,key,build.Sha256)){
-                    using(FileStream output=new FileStream(resume,FileMode.Create,FileAccess.Write,FileShare.None)){
+                    using(FileStream output=new FileStream(partial,FileMode.Create,FileAccess.Write,FileShare.None)){
                         long completed=0;
                         for(int index=0;index<build.Chunks.Length;index++){
                             if(cancelled())throw new OperationCanceledException("Загрузка отменена");
@@ -154,8 +154,8 @@ namespace DrunLauncher {
                     }
                     // The size and hash of the whole assembled file are checked again before it is
                     // encrypted.
-                    if(new FileInfo(resume).Length!=build.Size||HashFile(resume)!=build.Sha256)throw new Exception("Beta не прошла проверку целостности");
-                    Encrypt(resume,vault,key);
+                    if(new FileInfo(partial).Length!=build.Size||HashFile(partial)!=build.Sha256)throw new Exception("Beta не прошла проверку целостности");
+                    Encrypt(partial,vault,key);
                     // Reading the new vault back proves it can be decrypted before anything is
                     // installed.
                     if(!Decrypt(vault,clientTemporary,key,build.Sha256))throw new Exception("Контейнер Beta не прошёл проверку");
@@ -163,7 +163,7 @@ namespace DrunLauncher {
                 Replace(clientTemporary,jar);ReleaseEnvelope=build.Envelope;File.WriteAllText(Path.Combine(clients,"beta-release.json"),build.Envelope,new UTF8Encoding(false));
                 foreach(string directory in new[]{clients,mods})foreach(string name in new[]{"drundlc_beta.jar","Drun-DLC-Beta-26.2.jar"}){string stale=Path.Combine(directory,name);if(File.Exists(stale))try{File.Delete(stale);}catch(IOException){}}
                 return build;
-            }finally{if(File.Exists(resume))File.Delete(resume);if(File.Exists(clientTemporary))File.Delete(clientTemporary);Array.Clear(key,0,key.Length);}
+            }finally{if(File.Exists(partial))File.Delete(partial);if(File.Exists(clientTemporary))File.Delete(clientTemporary);Array.Clear(key,0,key.Length);}
         }
     }
 }
